@@ -48,6 +48,7 @@ namespace ObneTro
         readonly Button _cancelar = new System.Windows.Forms.Button();
         CancellationTokenSource _corte;
         bool _trabajando;
+        bool _cerrar;
 
         public Ventana(string servidor)
         {
@@ -100,8 +101,14 @@ namespace ObneTro
 
             AcceptButton = _boton;
             Shown += async (s, e) => await InstalarAsync();
-            // Closing mid-install cancels the download instead of leaving it running.
-            FormClosing += (s, e) => { if (_trabajando) _corte?.Cancel(); };
+            // Closing mid-install cancels the download instead of leaving it running. When the
+            // install does not end on the spot, the window stays open until finally has removed
+            // the temp file, and closes then: once it closes, Main's message loop ends.
+            FormClosing += (s, e) =>
+            {
+                if (_trabajando) _corte?.Cancel();
+                if (_trabajando) e.Cancel = _cerrar = true;
+            };
         }
 
         /// <summary>
@@ -223,12 +230,13 @@ namespace ObneTro
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
                 // This is still true only when the install did not finish, which leaves the button
-                // ready for a retry.
+                // ready for a retry, or closes the window if the user asked to close it.
                 if (_trabajando)
                 {
                     _trabajando = false;
                     _boton.Enabled = true;
                     _boton.Text = "Reintentar";
+                    if (_cerrar) Close();
                 }
             }
         }
