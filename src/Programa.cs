@@ -39,13 +39,13 @@ namespace ObneTro
 
     sealed class Ventana : Form
     {
-        static readonly System.Drawing.Color Marino = System.Drawing.Color.FromArgb(18, 35, 58);
-        static readonly System.Drawing.Color Naranja = System.Drawing.Color.FromArgb(226, 105, 31);
+        static readonly Color Marino = Color.FromArgb(18, 35, 58);
+        static readonly Color Naranja = Color.FromArgb(226, 105, 31);
         readonly string _servidor;
-        readonly Label _estado = new System.Windows.Forms.Label();
-        readonly ProgressBar _barra = new System.Windows.Forms.ProgressBar();
-        readonly Button _boton = new System.Windows.Forms.Button();
-        readonly Button _cancelar = new System.Windows.Forms.Button();
+        readonly Label _estado = new Label();
+        readonly ProgressBar _barra = new ProgressBar();
+        readonly Button _boton = new Button();
+        readonly Button _cancelar = new Button();
         CancellationTokenSource _corte;
         bool _trabajando;
         bool _cerrar;
@@ -57,10 +57,10 @@ namespace ObneTro
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new System.Drawing.Size(520, 270);
+            ClientSize = new Size(520, 270);
             BackColor = Color.White;
-            Font = new System.Drawing.Font("Segoe UI", 10f);
-            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
+            Font = new Font("Segoe UI", 10f);
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
             catch (ArgumentException) { }
 
             var cabecera = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = Marino };
@@ -69,12 +69,12 @@ namespace ObneTro
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 using (var marca = new SolidBrush(Naranja)) e.Graphics.FillEllipse(marca, 9, 9, 22, 22);
-                using (var marco = new Pen(System.Drawing.Color.FromArgb(58, 78, 110), 2f))
+                using (var marco = new Pen(Color.FromArgb(58, 78, 110), 2f))
                     e.Graphics.DrawRectangle(marco, 1, 1, 37, 37);
             };
             var titulo = new Label { Text = "DaltaZa Escritorio", ForeColor = Color.White,
-                Font = new System.Drawing.Font("Segoe UI Semibold", 15f), AutoSize = true, Left = 78, Top = 18 };
-            var bajada = new Label { Text = "Ventas, stock, caja y más, en tu PC", ForeColor = System.Drawing.Color.FromArgb(174, 187, 211),
+                Font = new Font("Segoe UI Semibold", 15f), AutoSize = true, Left = 78, Top = 18 };
+            var bajada = new Label { Text = "Ventas, stock, caja y más, en tu PC", ForeColor = Color.FromArgb(174, 187, 211),
                 AutoSize = true, Left = 80, Top = 50 };
             cabecera.Controls.AddRange(new Control[] { icono, titulo, bajada });
 
@@ -87,7 +87,7 @@ namespace ObneTro
             _boton.SetBounds(316, 212, 180, 36);
             _boton.Text = "Instalar"; _boton.BackColor = Naranja; _boton.ForeColor = Color.White;
             _boton.FlatStyle = FlatStyle.Flat; _boton.FlatAppearance.BorderSize = 0;
-            _boton.Font = new System.Drawing.Font("Segoe UI Semibold", 10.5f);
+            _boton.Font = new Font("Segoe UI Semibold", 10.5f);
             _boton.Click += async (s, e) => await InstalarAsync();
 
             _cancelar.SetBounds(24, 212, 110, 36);
@@ -255,7 +255,7 @@ namespace ObneTro
 
         static string Sha256(string archivo)
         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
             using (var stream = File.OpenRead(archivo))
                 return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
