@@ -171,7 +171,7 @@ namespace ObneTro
                                 // The bar runs 0–1000. For example, 5 MB received of 20 MB gives
                                 // 250. Math.Max avoids dividing by zero when tamano is 0, and
                                 // Math.Min caps the bar if more bytes arrive than announced.
-                                _barra.Value = (int)Math.Min(1000, total * 1000 / Math.Max(1, tamano));
+                                _barra.Value = (int)Math.Min(_barra.Maximum, total * _barra.Maximum / Math.Max(1, tamano));
                             }
                         }
                     }
@@ -197,7 +197,7 @@ namespace ObneTro
                     Directory.CreateDirectory(Carpeta);
                     File.Copy(temporal, Destino, true);
                     Estado("¡Listo! Abriendo DaltaZa Escritorio…");
-                    _barra.Value = 1000;
+                    _barra.Value = _barra.Maximum;
                     var arrancar = new ProcessStartInfo(Destino, "--crear-accesos")
                     { UseShellExecute = false, WorkingDirectory = Carpeta };
                     Process.Start(arrancar);
